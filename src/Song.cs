@@ -55,7 +55,7 @@ namespace GrooveMetronom {
         public bool Guitar { get { return Strings == 6; } }
 
         // Chord suffixes with their intervals above the root.
-        static readonly KeyValuePair<string, int[]>[] ChordTypes = {
+        internal static readonly KeyValuePair<string, int[]>[] ChordTypes = {
             new KeyValuePair<string, int[]>("", new int[] { 0, 4, 7 }),
             new KeyValuePair<string, int[]>("m", new int[] { 0, 3, 7 }),
             new KeyValuePair<string, int[]>("7", new int[] { 0, 4, 7, 10 }),
@@ -76,6 +76,9 @@ namespace GrooveMetronom {
             new KeyValuePair<string, int[]>("aug", new int[] { 0, 4, 8 }),
             new KeyValuePair<string, int[]>("5", new int[] { 0, 7 }),
             new KeyValuePair<string, int[]>("7(no3)", new int[] { 0, 7, 10 }),
+            new KeyValuePair<string, int[]>("7♯9", new int[] { 0, 3, 4, 7, 10 }),
+            new KeyValuePair<string, int[]>("m(maj7)", new int[] { 0, 3, 7, 11 }),
+            new KeyValuePair<string, int[]>("maj7♯5", new int[] { 0, 4, 8, 11 }),
         };
 
         /// <summary>Name a chord by its pitch classes sounding together, or null for a single
