@@ -1,30 +1,41 @@
 using System;
+using System.Drawing;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 
 namespace GrooveMetronom.Tests
 {
-    // Reaches the window's own controls and methods, and lets its timers run.
+    // Reaches the window's own controls and methods, clicks like the mouse does and lets its timers run.
     static class Ui
     {
-        public static T Get<T>(object o, string name)
+        const BindingFlags All = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
+
+        public static T Get<T>(object o, string name) { return (T)o.GetType().GetField(name, All).GetValue(o); }
+        public static T Prop<T>(object o, string name) { return (T)o.GetType().GetProperty(name, All).GetValue(o); }
+        public static object Call(object o, string name, params object[] args) { return o.GetType().GetMethod(name, All).Invoke(o, args); }
+
+        public static void Click(Control c, PointF p)
         {
-            return (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).GetValue(o);
+            var e = new MouseEventArgs(MouseButtons.Left, 1, (int)p.X, (int)p.Y, 0);
+            typeof(Control).GetMethod("OnMouseDown", All).Invoke(c, new object[] { e });
+            typeof(Control).GetMethod("OnMouseUp", All).Invoke(c, new object[] { e });
         }
 
-        public static object Call(object o, string name, params object[] args)
+        public static PointF Centre(RectangleF r) { return new PointF(r.X + r.Width / 2, r.Y + r.Height / 2); }
+
+        // Paints the control once, as the screen would, so that its hit areas are known.
+        public static Bitmap Paint(Control c)
         {
-            return o.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).Invoke(o, args);
+            var bmp = new Bitmap(c.Width, c.Height);
+            c.DrawToBitmap(bmp, new Rectangle(0, 0, c.Width, c.Height));
+            return bmp;
         }
 
-        public static void Pump(int ms)
-        {
-            var end = DateTime.Now.AddMilliseconds(ms);
-            do { Application.DoEvents(); Thread.Sleep(10); } while (DateTime.Now < end);
-        }
+        public static void Pump(int ms) { Until(() => false, ms); }
 
-        // Pumps until the condition holds or the time is up; returns the condition.
+        // Pumps the window's messages until the condition holds or the time is up; returns the condition.
         public static bool Until(Func<bool> cond, int ms)
         {
             var end = DateTime.Now.AddMilliseconds(ms);
@@ -32,12 +43,45 @@ namespace GrooveMetronom.Tests
             return cond();
         }
 
-        public static MainForm Open()
+        public static string Settings
         {
+            get { return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "GrooveMetronom", "settings.ini"); }
+        }
+
+        // A new window; fresh unless keep says to start from the settings the last one saved.
+        public static MainForm Open(bool keep = false)
+        {
+            if (!keep && System.IO.File.Exists(Settings)) System.IO.File.Delete(Settings);
             var f = new MainForm(null);
             f.Show();
-            Pump(300);
+            Pump(200);
             return f;
+        }
+
+        // Answers the next dialog that opens over the window (message box or file dialog) with the button named, or closes it.
+        public static void Answer(string button, Action<Form> seen = null)
+        {
+            var before = Application.OpenForms.Cast<Form>().ToList();
+            var t = new System.Windows.Forms.Timer { Interval = 100 };
+            t.Tick += (s, e) =>
+            {
+                var dlg = Application.OpenForms.Cast<Form>().FirstOrDefault(f => !before.Contains(f) && f.Visible);
+                if (dlg == null) return;
+                t.Stop();
+                if (seen != null) seen(dlg);
+                var b = Find<Button>(dlg).FirstOrDefault(x => x.Text.Replace("&", "") == button);
+                if (b != null) b.PerformClick(); else dlg.Close();
+            };
+            t.Start();
+        }
+
+        public static System.Collections.Generic.IEnumerable<T> Find<T>(Control root) where T : Control
+        {
+            foreach (Control c in root.Controls)
+            {
+                if (c is T) yield return (T)c;
+                foreach (var k in Find<T>(c)) yield return k;
+            }
         }
     }
 }
