@@ -1,4 +1,5 @@
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using Xunit;
 
@@ -60,6 +61,23 @@ namespace GrooveMetronom.Tests
             Assert.Equal(new[] { 33, 37, 40, 40, 33 }, song.Notes.Select(n => n.Midi).ToArray());
             Assert.Equal(5, song.Notes[0].Fret);
             Assert.Equal("A", song.KeyName(song.KeyRoot));
+        }
+
+        [Fact]
+        public void CompressedMusicXmlIsReadThroughItsContainer()
+        {
+            string p = Path.Combine(Path.GetTempPath(), "gm-song", "riff.mxl");
+            Directory.CreateDirectory(Path.GetDirectoryName(p));
+            if (File.Exists(p)) File.Delete(p);
+            using (var zip = ZipFile.Open(p, ZipArchiveMode.Create))
+            {
+                using (var w = new StreamWriter(zip.CreateEntry("META-INF/container.xml").Open()))
+                    w.Write("<container><rootfiles><rootfile full-path=\"score/riff.xml\"/></rootfiles></container>");
+                using (var w = new StreamWriter(zip.CreateEntry("score/riff.xml").Open())) w.Write(Xml);
+            }
+            var song = Song.Load(p);
+            Assert.Equal("Test Riff", song.Title);
+            Assert.Equal(5, song.Notes.Count);
         }
     }
 }

@@ -58,21 +58,30 @@ namespace GrooveMetronom.Tests
             return f;
         }
 
-        // Answers the next dialog that opens over the window (message box or file dialog) with the button named, or closes it.
+        // Answers the next dialog that opens over the window (message box or file dialog) with the button named;
+        // a dialog still open after that is closed.
         public static void Answer(string button, Action<Form> seen = null)
         {
             var before = Application.OpenForms.Cast<Form>().ToList();
-            var t = new System.Windows.Forms.Timer { Interval = 100 };
+            Form dlg = null;
+            var t = new System.Windows.Forms.Timer { Interval = 150 };
             t.Tick += (s, e) =>
             {
-                var dlg = Application.OpenForms.Cast<Form>().FirstOrDefault(f => !before.Contains(f) && f.Visible);
+                if (dlg != null) { t.Stop(); if (!dlg.IsDisposed && dlg.Visible) dlg.Close(); return; }
+                dlg = Application.OpenForms.Cast<Form>().FirstOrDefault(f => !before.Contains(f) && f.Visible);
                 if (dlg == null) return;
-                t.Stop();
-                if (seen != null) seen(dlg);
+                try { if (seen != null) seen(dlg); } catch { }
                 var b = Find<Button>(dlg).FirstOrDefault(x => x.Text.Replace("&", "") == button);
-                if (b != null) b.PerformClick(); else dlg.Close();
+                if (b != null) b.PerformClick();
             };
             t.Start();
+        }
+
+        // The file name box of a file dialog: the combo box beside its "File name:" label.
+        public static void FileName(Form dlg, string path)
+        {
+            var label = Find<Label>(dlg).First(l => l.Text == "File name:");
+            Find<ComboBox>(dlg).Where(c => c.GetType() == typeof(ComboBox)).OrderBy(c => Math.Abs(c.Top - label.Top)).First().Text = path;
         }
 
         public static System.Collections.Generic.IEnumerable<T> Find<T>(Control root) where T : Control

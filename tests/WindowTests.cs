@@ -267,9 +267,11 @@ namespace GrooveMetronom.Tests
         public void PlayAlongPlaysLoopsTransposesAndStopsAtTheEnd()
         {
             string path = SongTests.Write(Path.Combine(Path.GetTempPath(), "gm-play"));
-            Assert.True((bool)Ui.Call(f, "LoadSong", path, true));
             C<Button>("btnPagePlay").PerformClick();
+            Ui.Answer("Open", d => Ui.FileName(d, path));
+            C<Button>("btnPaOpen").PerformClick();
             var play = C<PlayAlongPage>("play");
+            Assert.Equal("Test Riff", C<ComboBox>("cmbEx").Text);
             Assert.Equal(2, play.Song.Measures.Count);
             Assert.Equal(96, C<Slider>("sldBpm").Value);
             Ui.Get<Button>(f, "btnPaPlus").PerformClick();
@@ -333,6 +335,17 @@ namespace GrooveMetronom.Tests
             C<Button>("btnDel").PerformClick();
             Assert.False(File.Exists(Path.Combine(dir, "Slow groove.ini")));
 
+            // Import an exercise from elsewhere, with its song beside it.
+            string other = Path.Combine(Path.GetTempPath(), "gm-import");
+            SongTests.Write(other);
+            File.WriteAllText(Path.Combine(other, "Shared.ini"), "bpm=123\nsong=riff.musicxml\n");
+            File.Delete(Path.Combine(dir, "riff.musicxml"));
+            Ui.Answer("Open", d => Ui.FileName(d, Path.Combine(other, "Shared.ini")));
+            C<Button>("btnImport").PerformClick();
+            Assert.Equal("song=riff.musicxml", File.ReadAllLines(Path.Combine(dir, "Shared.ini"))[1]);
+            Assert.True(File.Exists(Path.Combine(dir, "riff.musicxml")));
+            Assert.Equal("Test Riff", Ui.Get<Song>(f, "song").Title);
+
             Ui.Answer("Cancel");
             Ui.Call(f, "PickExercise", "\x01new");
             Assert.True(Ui.Until(() => ex.Text == "New exercise", 3000));
@@ -345,8 +358,11 @@ namespace GrooveMetronom.Tests
             C<Slider>("sldBpm").Value = 140;
             C<ComboBox>("cmbKey").SelectedIndex = 7;
             C<Slider>("sldDrone").Value = 33;
-            Ui.Call(f, "ApplyZoom", 1.2f);
-            Assert.Equal(1344, f.ClientSize.Width);
+            // The user drags the window wider: when the drag ends, the zoom follows the width.
+            f.ClientSize = new Size(1344, f.ClientSize.Height);
+            Ui.Call(f, "OnResizeEnd", EventArgs.Empty);
+            Assert.Equal(new Size(1344, 1018), f.ClientSize);
+            Assert.Equal(1306, C<Card>("exRow").Width);    // 1088 × 1.2
             f.Close();
             var g = Ui.Open(true);
             try
