@@ -136,7 +136,7 @@ namespace GrooveMetronom
             return Regex.Replace(Regex.Replace(s, "b(?=\\d)", "♭"), "#(?=\\d)", "♯");
         }
 
-        class Ctx { public int Key, Mode, Tl, Bars; public int[] Parent; public bool Seventh, German, Flats; }
+        class Ctx { public int Key, Tl, Bars; public int[] Parent; public bool Seventh, German, Flats; }
 
         static Step Make(Ctx c, int root, int letter, string rootName, string suffix, int[] iv)
         {
@@ -228,7 +228,7 @@ namespace GrooveMetronom
         {
             err = null;
             mode = Math.Max(0, Math.Min(ModeSteps.Length - 1, mode));
-            var c = new Ctx { Key = Mod12(key), Mode = mode, Parent = Parent(mode), Seventh = seventh, German = german,
+            var c = new Ctx { Key = Mod12(key), Parent = Parent(mode), Seventh = seventh, German = german,
                               Tl = TonicLetter(key, mode), Flats = KeyUsesFlats(key, MajorFamily(mode) ? 0 : 1) };
             var res = new List<Step>();
             foreach (string raw in (text ?? "").Split(new[] { ' ', ',', '\t' }, StringSplitOptions.RemoveEmptyEntries))
@@ -239,8 +239,7 @@ namespace GrooveMetronom
                 if (len.Success)
                 {
                     tok = len.Groups[1].Value;
-                    c.Bars = int.Parse(len.Groups[2].Value);
-                    if (c.Bars < 1) { err = "Length must be at least 1 bar: " + raw; return null; }
+                    if (!int.TryParse(len.Groups[2].Value, out c.Bars) || c.Bars < 1) { err = "Length must be at least 1 bar: " + raw; return null; }
                 }
                 List<Step> got = null;
                 Match m;

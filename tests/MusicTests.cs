@@ -77,6 +77,7 @@ namespace GrooveMetronom.Tests
             Assert.Null(Music.Parse("1 8", 4, 1, false, false, 1, out err));
             Assert.Contains("8", err);
             Assert.Null(Music.Parse("Exyz", 4, 1, false, false, 1, out err));
+            Assert.Null(Music.Parse("1:0", 4, 1, false, false, 1, out err));
             Assert.Null(Music.Parse("  ", 4, 1, false, false, 1, out err));
             Assert.False(string.IsNullOrEmpty(err));
         }
