@@ -441,6 +441,9 @@ namespace GrooveMetronom {
             // Enter saves only while the list is closed, so Enter that confirms a list choice does
             // not also save.
             cmbEx.KeyDown += (s, e) => { if (e.KeyCode == Keys.Return && !cmbEx.DroppedDown) { e.SuppressKeyPress = true; SaveExercise(); ActiveControl = null; } };
+            // Space already started or stopped on key-down (ProcessCmdKey); under Mono the focused
+            // button or check box would still act on the key-up.
+            KeyUp += (s, e) => { if (e.KeyCode == Keys.Space && ActiveControl is ButtonBase) e.Handled = true; };
             btnSave.Click += delegate { SaveExercise(); };
             btnDel.Click += delegate { DeleteExercise(); };
 

@@ -22,12 +22,17 @@ namespace GrooveMetronom.Tests
         public void MetronomeStartsStopsAndSetsTheTempo()
         {
             Assert.True(Engine.DeviceOk);
-            C<Button>("btnStart").PerformClick();
+            var start = C<Button>("btnStart");
+            start.Focus();    // as the mouse click does
+            start.PerformClick();
             Assert.True(Engine.Running);
             long p0 = Engine.PlayedSamples();
             Assert.True(Ui.Until(() => C<BeatPanel>("beats").Active >= 0, 4000));
             Assert.True(Engine.PlayedSamples() > p0);
-            Key(Keys.Space);
+            // Space goes down and up on the focused button, through the window's own key handling.
+            var down = Message.Create(start.Handle, 0x100, (IntPtr)Keys.Space, IntPtr.Zero);
+            Assert.True(start.PreProcessMessage(ref down));
+            Ui.Call(start, "WndProc", Message.Create(start.Handle, 0x101, (IntPtr)Keys.Space, IntPtr.Zero));
             Assert.False(Engine.Running);
 
             C<Button>("btnPlus").PerformClick();
