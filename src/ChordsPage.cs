@@ -14,7 +14,7 @@ class ChordsPage : Control {
     /// </summary>
     const int X_ = -99; // string not played
     float S;
-    public int Key;                  // 0–11
+    public int Key = 4;              // 0–11, the same start as the page's Key box (E)
     public bool ShowNotes;           // note names instead of intervals
     public bool German;              // H instead of B
     public int HeaderH;              // height of the title row
