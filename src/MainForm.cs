@@ -312,7 +312,10 @@ namespace GrooveMetronom {
             var host = new ToolStripControlHost(list) { Margin = Padding.Empty, Padding = Padding.Empty, AutoSize = false, Size = list.Size };
             var dd = new ToolStripDropDown { Padding = Padding.Empty, BackColor = Theme.Input, AutoClose = true, DropShadowEnabled = false };
             dd.Items.Add(host);
-            list.Picked += it => { dd.Close(); PickExercise(it); ActiveControl = null; };
+            // Closed the way Escape closes it: under Mono, Close() from code leaves the hidden (later
+            // disposed) dropdown holding the keyboard. The focus then goes to the exercise row: under
+            // Mono, ActiveControl = null would leave it in the hidden list.
+            list.Picked += it => { var esc = Message.Create(dd.Handle, 0x100, (IntPtr)Keys.Escape, IntPtr.Zero); dd.PreProcessMessage(ref esc); PickExercise(it); ActiveControl = null; exRow.Focus(); };
             // The full new order is written to order.txt, then the list is rebuilt keeping the
             // current text.
             list.Reordered += order => { WriteExOrder(order); RefreshExercises(cmbEx.Text); };

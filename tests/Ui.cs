@@ -43,6 +43,19 @@ namespace GrooveMetronom.Tests
             return cond();
         }
 
+        // Runs the window in the program's own message loop (Application.Run, as Program.Main does), doing the
+        // steps one after another, one every ms; the last one closes the window.
+        public static void Run(Form f, int ms, params Action[] steps)
+        {
+            int i = 0;
+            using (var t = new System.Windows.Forms.Timer { Interval = ms })
+            {
+                t.Tick += (s, e) => { if (i < steps.Length) steps[i++](); };
+                t.Start();
+                Application.Run(f);
+            }
+        }
+
         public static string Settings
         {
             get { return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "GrooveMetronom", "settings.ini"); }

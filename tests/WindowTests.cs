@@ -359,6 +359,14 @@ namespace GrooveMetronom.Tests
             Ui.Call(f, "PickExercise", "\x01new");
             Assert.True(Ui.Until(() => ex.Text == "New exercise", 3000));
             Assert.Equal(100, C<Slider>("sldBpm").Value);
+
+            // A pick from the window's own list; then a key press and the close, in the program's own message loop.
+            Ui.Call(f, "ShowExPopup");
+            var list = (ExList)((ToolStripControlHost)Ui.Get<ToolStripDropDown>(f, "exPopup").Items[0]).Control;
+            Ui.Click(list, new PointF(5, list.Items.IndexOf("Shared") * list.RowH + 2));
+            Assert.Equal(123, C<Slider>("sldBpm").Value);
+            Ui.Run(f, 300, () => System.Diagnostics.Process.Start("xdotool", "key Up").WaitForExit(), f.Close);
+            Assert.Contains("bpm=124", File.ReadAllLines(Ui.Settings));
         }
 
         [Fact]
