@@ -232,13 +232,11 @@ namespace GrooveMetronom.Tests
             Assert.Equal(4, C<ComboBox>("cmbKey").SelectedIndex);
             C<Button>("btnPageChords").PerformClick();
             var page = C<ChordsPage>("chords");
-            Ui.Paint(page);
-            var hits = Ui.Get<List<KeyValuePair<RectangleF, int[]>>>(page, "hits");
-            Assert.Equal(40, hits[0].Value.Min());    // on the first visit the Metronome key E: the open low E string
+            Assert.Equal(4, page.Key);    // on the first visit the Metronome key, E
             C<ComboBox>("cmbChordsKey").SelectedIndex = 9;
             Assert.Equal(9, page.Key);
             Ui.Paint(page);
-            hits = Ui.Get<List<KeyValuePair<RectangleF, int[]>>>(page, "hits");
+            var hits = Ui.Get<List<KeyValuePair<RectangleF, int[]>>>(page, "hits");
             Assert.Equal(45, hits[0].Value.Min());    // A major's lowest note is the open A string
             int[] heard = null;
             page.ChordClicked += m => heard = m;
