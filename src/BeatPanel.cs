@@ -92,8 +92,8 @@ namespace GrooveMetronom {
                         RectangleF rr = RectangleF.Inflate(r, 4f * S, 4f * S);
                         using (var p = new Pen(Color.FromArgb((int)(255f * (0.35f + 0.65f * Glow)), st == 0 ? Theme.Muted : Theme.MintBright), 2f * S)) g.DrawEllipse(p, rr);
                         // Past half glow the fill is close to MintBright, so light text would
-                        // vanish. Accents already use dark text.
-                        if (st != 2 && Glow > 0.5f) txt = Theme.Bg;
+                        // vanish. Accents already use dark text; a muted beat turns grey and keeps its own.
+                        if (st == 1 && Glow > 0.5f) txt = Theme.Bg;
                     }
                     using (var b = new SolidBrush(fill)) g.FillEllipse(b, r);
                     using (var p = new Pen(ring, 1.5f * S)) g.DrawEllipse(p, r);
@@ -226,7 +226,7 @@ namespace GrooveMetronom {
             fInfo = Theme.Pt("Segoe UI", 10f, FontStyle.Regular);
             fChip = Theme.Pt("Segoe UI Semibold", 10f, FontStyle.Regular);
         }
-        public void Rescale(float s) { S = s; MakeFonts(); Invalidate(); }
+        public void Rescale(float s) { S = s; foreach (var f in new[] { fBig, fNext, fDeg, fSmall, fInfo, fChip }) f.Dispose(); MakeFonts(); Invalidate(); }
 
         public ChordDisplay(float s) {
             S = s;

@@ -112,7 +112,7 @@ class ChordsPage : Control {
         fHeader = Theme.Pt("Segoe UI Semibold", 8.5f, FontStyle.Regular);
         fFret = Theme.Pt("Segoe UI", 7.5f, FontStyle.Regular);
     }
-    public void Rescale(float s) { S = s; MakeFonts(); Invalidate(); }
+    public void Rescale(float s) { S = s; foreach (var f in new[] { fTitle, fFormula, fDot, fDotSmall, fSmall, fHeader, fFret }) f.Dispose(); MakeFonts(); Invalidate(); }
 
     Font fTitle, fFormula, fDot, fDotSmall, fSmall, fHeader, fFret;
 

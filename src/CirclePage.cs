@@ -41,7 +41,7 @@ namespace GrooveMetronom
             fText = Theme.Pt("Segoe UI", 10f);
             fBig = Theme.Pt("Segoe UI Semibold", 18f);
         }
-        public void Rescale(float s) { S = s; MakeFonts(); Invalidate(); }
+        public void Rescale(float s) { S = s; foreach (var f in new[] { fTitle, fKey, fMinor, fSig, fHead, fText, fBig }) f.Dispose(); MakeFonts(); Invalidate(); }
         float X(float v) { return v * S; }
 
         // Position i holds the major key 7·i (a fifth per step) and its relative minor a minor third below.

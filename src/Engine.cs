@@ -184,6 +184,7 @@ public partial class Engine : IDisposable
             for(int i=0;i<NBUF;i++){ waveOutUnprepareHeader(hwo,hdrs[i],hdrSize); Marshal.FreeHGlobal(hdrs[i]); Marshal.FreeHGlobal(datas[i]); }
             waveOutClose(hwo); deviceOk=false;
         }
+        bufEvent.Dispose();
     }
 
     /// <summary>

@@ -49,7 +49,7 @@ namespace GrooveMetronom
             fStyle = Theme.Pt("Segoe UI Semibold", 9.5f);
             fSeg = Theme.Pt("Segoe UI", 8.5f);
         }
-        public void Rescale(float s) { S = s; MakeFonts(); Invalidate(); }
+        public void Rescale(float s) { S = s; foreach (var f in new[] { fHeader, fTitle, fSmall, fStyle, fSeg }) f.Dispose(); MakeFonts(); Invalidate(); }
         float X(float v) { return v * S; }
 
         /// <summary>
@@ -152,6 +152,7 @@ namespace GrooveMetronom
                 tileHits.Add(new KeyValuePair<RectangleF, int>(r, i));
             }
             g.Clip = oldClip;
+            oldClip.Dispose();
             // Scrollbar.
             if (totalH > area.Height)
             {

@@ -60,6 +60,7 @@ namespace GrooveMetronom
         public static Smp Nearest(double midi)
         {
             Smp best = null;
+            if (All == null) return null;
             // Strict < keeps the earlier sample on a tie; returns null if no samples exist.
             foreach (Smp sa in All) if (best == null || Math.Abs(sa.Key - midi) < Math.Abs(best.Key - midi)) best = sa;
             return best;

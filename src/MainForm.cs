@@ -1055,6 +1055,8 @@ namespace GrooveMetronom {
                 // adoptSettings false keeps the meter and tempo just read from the ini. The
                 // transpose is only applied if the song loaded.
                 if (path != null && LoadSong(path, false)) SetTranspose(gi("transpose", 0));
+                // No song, or one that did not load: a song from before must not stay with this exercise.
+                else { song = null; play.Song = null; engine.SetSong(null); SetLoop(-1, -1); play.Invalidate(); }
             }
             UpdateSwing();
         }

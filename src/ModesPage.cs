@@ -76,7 +76,7 @@ namespace GrooveMetronom
             fHeader = Theme.Pt("Segoe UI Semibold", 8.5f, FontStyle.Regular);
         }
 
-        public void Rescale(float s) { S = s; MakeFonts(); Invalidate(); }
+        public void Rescale(float s) { S = s; foreach (var f in new[] { fTitle, fFormula, fDot, fDotSmall, fSmall, fString, fHeader }) f.Dispose(); MakeFonts(); Invalidate(); }
         /// <summary>
         /// Every position, font and pen width goes through S.
         /// </summary>

@@ -130,7 +130,7 @@ namespace GrooveMetronom {
             fLetter = Theme.Pt("Segoe UI Semibold", 7.5f, FontStyle.Italic);
         }
 
-        public void Rescale(float s) { S = s; MakeFonts(); Invalidate(); }
+        public void Rescale(float s) { S = s; foreach (var f in new[] { fFret, fNum, fTitle, fInfo, fTrip, fAnn, fName, fLetter }) f.Dispose(); MakeFonts(); Invalidate(); }
 
         float X(float v) { return v * S; }
         int Strings { get { return Song == null ? 4 : Song.Strings; } }
@@ -498,6 +498,7 @@ namespace GrooveMetronom {
             g.SetClip(new RectangleF(0, bandBotClip, Width, Height - bandBotClip));
             Gfx.FillRR(g, panel, 10 * S, Theme.Card, Theme.Border);
             g.Clip = oldClip;
+            oldClip.Dispose();
 
             // title at the left of the band
             string title = Song.Title != "" ? Song.Title : Path.GetFileNameWithoutExtension(Song.FilePath);

@@ -185,7 +185,7 @@ namespace GrooveMetronom
                         if (Math.Abs(w) <= 8) continue;
                         loc += acc[i + w];
                     }
-                    loc /= 98;
+                    loc /= 96;
                     // A jump counts as a click only if it clears an absolute floor of 60 and is
                     // also well above its neighbourhood. This keeps loud but smooth passages from
                     // being reported.

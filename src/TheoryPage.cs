@@ -42,7 +42,7 @@ namespace GrooveMetronom {
     /// <summary>
     /// Fonts are rebuilt whenever the scale changes, then the page repaints.
     /// </summary>
-    public void Rescale(float s) { S = s; MakeFonts(); Invalidate(); }
+    public void Rescale(float s) { S = s; foreach (var f in new[] { fTitle, fHead, fText, fSmall, fBig, fCount }) f.Dispose(); MakeFonts(); Invalidate(); }
     /// <summary>
     /// X(12) at S = 1.5 gives 18 px.
     /// </summary>

@@ -59,6 +59,10 @@ namespace GrooveMetronom.Tests
             var cells = (List<RectangleF>)Ui.Call(beats, "Cells");
             Ui.Click(beats, Ui.Centre(cells[1]));
             Assert.Equal(new[] { 2, 0, 1, 1, 1, 1 }, Engine.BeatStates);
+            // The muted beat, lit: its number is not drawn in the background colour.
+            beats.Active = 1; beats.Glow = 1;
+            var bmp = Ui.Paint(beats); var r = Rectangle.Round(RectangleF.Inflate(cells[1], -cells[1].Width / 4, -cells[1].Height / 4));
+            Assert.DoesNotContain(Theme.Bg.ToArgb(), Enumerable.Range(0, r.Width * r.Height).Select(i => bmp.GetPixel(r.X + i % r.Width, r.Y + i / r.Width).ToArgb()));
             Ui.Click(beats, Ui.Centre(cells[1]));
             Assert.Equal(2, Engine.BeatStates[1]);
             Ui.Click(beats, Ui.Centre(cells[1]));
@@ -244,6 +248,7 @@ namespace GrooveMetronom.Tests
             Assert.Same(hits[0].Value, heard);
             var plucks = Ui.Get<System.Collections.IList>(Engine, "plucks");
             Assert.True(Ui.Until(() => plucks.Count > 0, 1000));
+            Assert.Null(GuitarSamples.Nearest(45));    // no guitar samples here: none is nearest
         }
 
         [Fact]
@@ -331,6 +336,8 @@ namespace GrooveMetronom.Tests
             Assert.Equal(77, C<Slider>("sldBpm").Value);
             Ui.Call(f, "PickExercise", "Test Riff");
             Assert.Equal("Test Riff", Ui.Get<Song>(f, "song").Title);
+            Ui.Call(f, "PickExercise", "Slow groove");
+            Assert.Null(Ui.Get<Song>(f, "song"));    // a metronome-only exercise drops the song before it
 
             Ui.Call(f, "WriteExOrder", new List<string> { "Test Riff", "Slow groove" });
             Ui.Call(f, "RefreshExercises", "");
