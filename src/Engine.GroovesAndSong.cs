@@ -410,7 +410,7 @@ public partial class Engine
     {
         int g=Groove; int gr=g>0 && g<Grooves.Length ? Grooves[g].Grid : Math.Max(1,Subdivision);
         if(gr==3) return 2.0/3.0;
-        if(gr==2 || gr==1) return 0.5+GuitarTone*Swing; // swing moves the straight offbeat later
+        if(gr==2 || gr==1) return 0.5+0.25*Swing; // swing moves the straight offbeat later
         return 0.5;
     }
     /// <summary>
@@ -425,8 +425,8 @@ public partial class Engine
         if(pg==4){ // 16th grid: straight pairs morph with swing like TickTime, so counting matches playback
             // A 16th step is a quarter beat. Odd steps move like TickTime with 4 ticks. Example:
             // Swing=1 puts step 1 at 0.375 instead of 0.25, and step 3 at 0.875.
-            double st2=GuitarTone; if(k%2==1) return (k-1)*st2+2*st2*(0.5+GuitarTone*Swing); return k*st2; }
-        double off=pg==2||pg==1 ? 0.5+GuitarTone*Swing : 0.5;
+            double st2=0.25; if(k%2==1) return (k-1)*st2+2*st2*(0.5+0.25*Swing); return k*st2; }
+        double off=pg==2||pg==1 ? 0.5+0.25*Swing : 0.5;
         // The four sub-steps split the swung eighth. Example: offbeat 0.75 gives 0, 0.375, 0.75
         // and 0.875.
         if(k==0) return 0; if(k==1) return off/2; if(k==2) return off; return off+(1-off)/2;
@@ -445,7 +445,7 @@ public partial class Engine
         for(int k=0;k<names.Length;k++){ double se=0,pk=0; int hits=6;
             // Zeroing Delay makes every measurement start at the onset.
             for(int h=0;h<hits;h++){ drums.Clear(); AddDrum(k,1.0); foreach(var d in drums) d.Delay=0; // 50 ms je Anschlag
-                for(int i=0;i<SR*1/20;i++){ double v=RenderDrums(); se+=v*v; pk=Math.Max(pk,Math.Abs(v)); } }
+                for(int i=0;i<SR/20;i++){ double v=RenderDrums(); se+=v*v; pk=Math.Max(pk,Math.Abs(v)); } }
             se=Math.Sqrt(se/(hits*SR/20));
             sb.AppendLine(string.Format("  {0,-12} Anschlag-RMS {1:0.000}  Spitze {2:0.000}",names[k],se,pk)); }
         drums.Clear();
@@ -510,7 +510,7 @@ public partial class Engine
         }
         bool cymbal=crashThisBar && beat==0 && tick==0;
         // The crash is played at velocity 0.85; the hat on that same step is left out.
-        if(cymbal) AddDrum(6,GuitarGain);
+        if(cymbal) AddDrum(6,0.85);
         foreach(var kv in score){
             int key=kv.Key; string s=kv.Value; if(s.Length==0) continue;
             // The position comes from the absolute step count, worked out in long. Multi-bar lanes
@@ -518,23 +518,22 @@ public partial class Engine
             int pos=fillPos>=0 ? fillPos%s.Length : (int)((pb*(long)ticksPerBar+posInBar)%s.Length);
             char c=s[pos];
             // occasional extra snare ghost note on an empty off-step, never in fills
-            if(c=='-' && key==83 && fillPos<0 && g.Grid>=3 && tick>0 && Variation>0.5 && rnd.NextDouble()<(Variation-0.5)*0.12) c='g';
+            if(c=='-' && key=='S' && fillPos<0 && g.Grid>=3 && tick>0 && Variation>0.5 && rnd.NextDouble()<(Variation-0.5)*0.12) c='g';
             if(c=='-') continue;
             // X is played at 1.0, g at 0.28, any other letter at 0.7.
             double vel=c=='X'?1.0:c=='g'?0.28:0.7;
             // Added ghosts can be dropped here too.
             if(c=='g' && rnd.NextDouble()<0.12) continue; // ghost notes are randomly skipped
-            // Keys are the character codes of the lane letters ('K'=75 … 'V'=86).
             switch(key){ // lanes: K S H P R C X T L W Q U O Z J V
-                case 75: AddDrum(0,vel); break; case 83: AddDrum(1,vel); break;
+                case 'K': AddDrum(0,vel); break; case 'S': AddDrum(1,vel); break;
                 // Open ('o') and half-open ('h') hats play at a fixed 0.7 and are not choked.
-                case 72: if(cymbal) break; AddDrum(c=='o'? 3 : c=='h'? 9 : 2, c=='o'||c=='h'?0.7:vel); break;
-                case 80: AddDrum(4,vel); break; case 82: AddDrum(c=='b'?7:5, c=='b'?0.8:vel); break;
-                case 67: AddDrum(6,vel); break; case 88: AddDrum(8,vel); break;
-                case 84: AddDrum(10,vel); break; case 76: AddDrum(11,vel); break; case 87: AddDrum(12,vel); break;
-                case 81: AddDrum(c=='m'?14:13, c=='m'?0.7:vel); break; case 85: AddDrum(15,vel); break; case 79: AddDrum(c=='l'?17:16, c=='l'?0.7:vel); break;
-                case 90: AddDrum(18,vel); break; case 74: AddDrum(19,vel); break;
-                case 86: AddDrum(20,vel); break;
+                case 'H': if(cymbal) break; AddDrum(c=='o'? 3 : c=='h'? 9 : 2, c=='o'||c=='h'?0.7:vel); break;
+                case 'P': AddDrum(4,vel); break; case 'R': AddDrum(c=='b'?7:5, c=='b'?0.8:vel); break;
+                case 'C': AddDrum(6,vel); break; case 'X': AddDrum(8,vel); break;
+                case 'T': AddDrum(10,vel); break; case 'L': AddDrum(11,vel); break; case 'W': AddDrum(12,vel); break;
+                case 'Q': AddDrum(c=='m'?14:13, c=='m'?0.7:vel); break; case 'U': AddDrum(15,vel); break; case 'O': AddDrum(c=='l'?17:16, c=='l'?0.7:vel); break;
+                case 'Z': AddDrum(18,vel); break; case 'J': AddDrum(19,vel); break;
+                case 'V': AddDrum(20,vel); break;
                 default: continue; }
         }
     }
@@ -773,11 +772,11 @@ public partial class Engine
             // Hold only counts down after the strum delay has run out.
             if(!p.Released && p.Hold--<=0) p.Released=true;
             if(p.Released){ p.Env-=p.Env*p.Rel; if(p.Env<0.0005){ plucks.RemoveAt(i); continue; } }
-            double t=p.Age/(double)SR, tone=t+p.ToneAge, inc=p.Inc;
+            double t=p.Age/SR, tone=t+p.ToneAge, inc=p.Inc;
             // The pitch offset is in semitones and only computed when some pitch movement is set.
             if(p.O0!=0 || p.O1!=0 || p.O2!=0 || p.Vib!=0 || p.Trill!=0) inc*=Math.Pow(2,p.Offset(t)/12);
             p.Ph+=inc; if(p.Ph>=1) p.Ph-=1;
-            double w=p.Ph*2*Math.PI, bright=Math.Exp(-tone/0.12), v;
+            double w=p.Ph*TWO_PI, bright=Math.Exp(-tone/0.12), v;
             if(p.Smp!=null){
                 v=p.SmpStep(inc);
                 // NaN from the sample reader means the sample has ended. The voice is released
@@ -786,7 +785,7 @@ public partial class Engine
             }
             else if(p.Buf!=null) v=p.KsStep(1/inc);
             else if(p.Pure) v=Math.Sin(w);
-            else v=Math.Sin(w)+(0.22+GuitarTone*bright)*Math.Sin(2*w)+0.12*bright*Math.Sin(3*w);
+            else v=Math.Sin(w)+(0.22+0.25*bright)*Math.Sin(2*w)+0.12*bright*Math.Sin(3*w);
             // Legato uses a 240-sample (5 ms) time constant. Guitar voices use a raised-cosine
             // rise over 1.5 ms for samples or 4 ms for synth. Other voices use a linear 6 ms rise.
             double att=p.NoAttack ? 1-Math.Exp(-(p.Age+1)/240.0)
@@ -799,7 +798,7 @@ public partial class Engine
             p.Age++;
         }
         // The song bus is scaled by 0.25 × SongVol and preview chords by a fixed 0.0625.
-        return song*songVolS*GuitarTone+preview*GuitarTone*GuitarTone;
+        return song*songVolS*0.25+preview*0.0625;
     }
 }
 }

@@ -241,7 +241,7 @@ public partial class Engine : IDisposable
     {
         if(t==0) return beatStart;
         double st=spb/tpb;
-        if((tpb==2||tpb==4) && t%2==1) return beatStart+(t-1)*st+2*st*(0.5+GuitarTone*Swing); // straight 16th pairs always morph, drums or none
+        if((tpb==2||tpb==4) && t%2==1) return beatStart+(t-1)*st+2*st*(0.5+0.25*Swing); // straight 16th pairs always morph, drums or none
         return beatStart+t*st;
     }
 
@@ -300,7 +300,7 @@ public partial class Engine : IDisposable
 
     // 21 classes: Kick Snare HHc HHo HHp Ride Crash RideBell Rimclick HHhalf Htom Ltom Cowbell Conga Congam Tumba BongoH BongoL Shaker Tamb Claves
     static readonly string[] KitName={"kick","snare","hhc","hho","hhp","ride","crash","bell","xstick","hhh","htom","ltom","cowbell","conga","congam","tumba","bongoh","bongol","shaker","tamb","claves"};
-    static readonly double[] SampleGain={0.95,0.90,0.30,0.30,0.40,1.0,0.50,GtrSmpGain,0.75,0.30,0.80,GuitarGain,0.5,0.7,0.65,0.7,0.6,0.6,GtrSmpGain,GtrSmpGain,0.5};
+    static readonly double[] SampleGain={0.95,0.90,0.30,0.30,0.40,1.0,0.50,0.45,0.75,0.30,0.80,0.85,0.5,0.7,0.65,0.7,0.6,0.6,0.45,0.45,0.5};
     /// <summary>
     /// kind indexes KitName (0..20). Only kinds 2 and 4 choke, and only kind 3 is choked. Velocity
     /// gets a random ±10%.
@@ -322,7 +322,7 @@ public partial class Engine : IDisposable
             // Everything except the kick starts up to 3 ms (144 samples) late, for a looser feel.
             d.Delay=kind==0?0 : (int)(rnd.NextDouble()*SR*0.003);
             // At v=0 the level is 75% of v=1.
-            d.Amp=ClickVol*SampleGain[kind]*(0.75+GuitarTone*v); // level rises gently with velocity
+            d.Amp=ClickVol*SampleGain[kind]*(0.75+0.25*v); // level rises gently with velocity
             drums.Add(d); return;
         }
         // Kinds 7..20 make no sound when the kit has no sample for them.
@@ -335,7 +335,7 @@ public partial class Engine : IDisposable
             case 1: d.F1=Biquad.BP(3600*d.Var,0.55); d.F2=Biquad.HP(1600,0.7); d.F3=Biquad.BP(1400,1.2); if(vel<0.4)d.Amp*=0.8; break;
             case 2: case 3: case 4: d.F1=Biquad.HP(6800,0.7); d.F2=Biquad.BP(9800*d.Var,1.8); d.F3=Biquad.BP(4200,2.5); break; // hi-hat shimmer and metal
             case 5: d.F1=Biquad.BP(6500,0.7); d.F2=Biquad.BP(2800,3.0); d.Phs=new double[RideRatio.Length];
-                    for(int h=0;h<d.Phs.Length;h++) d.Phs[h]=rnd.NextDouble()*Math.PI*2; break;        // ride: inharmonic bell plus bright wash
+                    for(int h=0;h<d.Phs.Length;h++) d.Phs[h]=rnd.NextDouble()*TWO_PI; break;        // ride: inharmonic bell plus bright wash
             default: d.F1=Biquad.HP(2800,0.7); d.F2=Biquad.BP(5200,0.9); break; // crash: shimmer and wash
         }
         drums.Add(d);
@@ -436,9 +436,9 @@ public partial class Engine : IDisposable
         // Level 0 is the accent, 1 a normal beat, 2 a subdivision. Sounds 4 and up use drum
         // voices. A subdivision at SubVol 0.5 gets velocity 0.35 × 0.8 = 0.28.
         if(Sound>=4) { double v=level==0?1.0:level==1?0.7:0.35*Math.Max(0.2,SubVol*1.6);
-            if(Sound==4){ AddDrum(level==0?2:2, v); return; } // click: closed hi-hat
+            if(Sound==4){ AddDrum(2, v); return; } // click: closed hi-hat
             // This sound has no own synth tone; the downbeat layers a kick under the hat.
-            if(Sound==5){ if(level==0) AddDrum(0,0.9); AddDrum(2, level==0?GuitarGain:v); return; } // downbeat adds a kick
+            if(Sound==5){ if(level==0) AddDrum(0,0.9); AddDrum(2, level==0?0.85:v); return; } // downbeat adds a kick
             AddDrum(8,v); return; } // rimclick
         var c=new Click{Kind=Sound,Level=level};
         switch(Sound){
@@ -459,7 +459,7 @@ public partial class Engine : IDisposable
     {
         double s=0;
         for(int i=clicks.Count-1;i>=0;i--){
-            var c=clicks[i]; double t=c.Age/(double)SR, v, life;
+            var c=clicks[i]; double t=c.Age/SR, v, life;
             switch(c.Kind){
                 case 0:{
                     double ff=c.F*(1+0.35*Math.Exp(-t/0.004)); // pitch glides down onto the fundamental
@@ -467,10 +467,10 @@ public partial class Engine : IDisposable
                     // with a step.
                     c.Ph+=TWO_PI*ff/SR; v=Math.Sin(c.Ph)*Math.Exp(-t/0.022)*Math.Min(1,c.Age/16.0); life=0.15; break; }
                 case 1:
-                    c.Ph+=TWO_PI*c.F/SR; v=Math.Sin(c.Ph)*Math.Exp(-t/0.03)*Math.Min(1,c.Age/24.0)*GuitarGain; life=0.18; break;
+                    c.Ph+=TWO_PI*c.F/SR; v=Math.Sin(c.Ph)*Math.Exp(-t/0.03)*Math.Min(1,c.Age/24.0)*0.85; life=0.18; break;
                 // The difference of two noise samples tilts the noise toward the highs, which
                 // gives a dry tick.
-                case 2: { double n=rnd.NextDouble()*2-1; double a=(n-c.Prev)*GtrSmpGain; c.Prev=n; v=a*Math.Exp(-t/c.Dec); life=c.Dec*6; break; } // differentiated noise tick
+                case 2: { double n=rnd.NextDouble()*2-1; double a=(n-c.Prev)*0.45; c.Prev=n; v=a*Math.Exp(-t/c.Dec); life=c.Dec*6; break; } // differentiated noise tick
                 default:
                     c.Ph+=TWO_PI*c.F/SR; v=(Math.Sin(c.Ph)+0.75*Math.Sin(c.Ph*1.4826))*0.55*Math.Exp(-t/0.06)*Math.Min(1,c.Age/20.0); life=0.3; break; // rim: two inharmonic partials
             }
@@ -500,7 +500,7 @@ public partial class Engine : IDisposable
         var pv=new PadVoice{Sound=DroneSound, N=N*2, Inc=new double[N*2],Ph=new double[N*2],G=new double[N*2]};
         // Scaling by 1/√N keeps the level close as chords grow. Example: 4 tones give 0.5 each.
         double s2=1/Math.Sqrt(N);
-        double[] att={0.05,0.05,0.008,0.35,GuitarTone,0.04,0.015}; // attack time in seconds per drone sound
+        double[] att={0.05,0.05,0.008,0.35,0.25,0.04,0.015}; // attack time in seconds per drone sound
         double det=new[]{2.5,0,2.5,7,5,0,6}[Math.Max(0,Math.Min(6,DroneSound))];
         for(int i=0;i<N;i++){
             double f=440*Math.Pow(2,(mids[i]-69)/12.0);
@@ -510,7 +510,7 @@ public partial class Engine : IDisposable
                 // Random start phases keep the stacked oscillators from all starting at the same
                 // point.
                 pv.Ph[j]=rnd.NextDouble();
-                double edge=(DroneSound==3 || DroneSound==4?0.3:GuitarSoft);
+                double edge=(DroneSound==3 || DroneSound==4?0.3:0.15);
                 // Gain is split 85/15 between main and detuned oscillator, or 70/30 for drone
                 // sounds 3 and 4.
                 pv.G[j]=amp[i]*s2*(c==0?1-edge:edge);
@@ -534,9 +534,9 @@ public partial class Engine : IDisposable
             new[]{1,0.22,0.07,0.025},
             new[]{1,0.65,0.4,0.28},     // organ
             new[]{1,0.12,0.05,0.00},    // piano
-            new[]{1,0.62,0.35,GuitarTone},
+            new[]{1,0.62,0.35,0.25},
             v,
-            new[]{0.6,0.9,0.75,GtrSmpGain,0.18,0.08,0.12,0.1,0.05},
+            new[]{0.6,0.9,0.75,0.45,0.18,0.08,0.12,0.1,0.05},
             new[]{1.0},                                               // sine
             sqr};
         var tabs=new float[defs.Length][];

@@ -27,7 +27,7 @@ namespace GrooveMetronom
                 // The key is the character code of the line's first character; the pattern is what
                 // follows the first colon, or the whole line if there is none, with bars and
                 // spaces removed.
-                list.Add(new KeyValuePair<int, string>((int)ln[0], pat));
+                list.Add(new KeyValuePair<int, string>(ln[0], pat));
             }
             return list;
         }
