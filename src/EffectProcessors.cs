@@ -19,17 +19,17 @@ namespace GrooveMetronom
         {
             // The sample rate is fixed at 48000 and q must be nonzero. For example, fc = 1000
             // gives w0 = 2π·1000/48000 ≈ 0.131 rad.
-            double Fs = 48000, w0 = 2 * Math.PI * fc / Fs, cos = Math.Cos(w0), al = Math.Sin(w0) / (2 * q);
+            double Fs = Engine.SR, w0 = 2 * Math.PI * fc / Fs, cos = Math.Cos(w0), al = Math.Sin(w0) / (2 * q);
             return Make((1 - cos) / 2, 1 - cos, (1 - cos) / 2, 1 + al, -2 * cos, 1 - al);
         }
         public static Biquad HP(double fc, double q)
         {
-            double Fs = 48000, w0 = 2 * Math.PI * fc / Fs, cos = Math.Cos(w0), al = Math.Sin(w0) / (2 * q);
+            double Fs = Engine.SR, w0 = 2 * Math.PI * fc / Fs, cos = Math.Cos(w0), al = Math.Sin(w0) / (2 * q);
             return Make((1 + cos) / 2, -(1 + cos), (1 + cos) / 2, 1 + al, -2 * cos, 1 - al);
         }
         public static Biquad BP(double fc, double q)
         {
-            double Fs = 48000, w0 = 2 * Math.PI * fc / Fs, cos = Math.Cos(w0), al = Math.Sin(w0) / (2 * q);
+            double Fs = Engine.SR, w0 = 2 * Math.PI * fc / Fs, cos = Math.Cos(w0), al = Math.Sin(w0) / (2 * q);
             // With b0 = alpha, the gain at fc is 1 whatever q is.
             return Make(al, 0, -al, 1 + al, -2 * cos, 1 - al);
         }

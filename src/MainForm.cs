@@ -706,7 +706,7 @@ namespace GrooveMetronom {
                 if (lastBeatSample >= 0 && activeAnd != activeBeat) {
                     // Samples per beat at 48 kHz: 120 BPM gives 24000. The 1.2 upper bound stops a
                     // late blink once more than 1.2 beats have passed since the beat event.
-                    double samplesPerBeat = 48000d * 60.0 / Math.Max(20, engine.Bpm);
+                    double samplesPerBeat = Engine.SR * 60.0 / Math.Max(20, engine.Bpm);
                     double fraction = (played - lastBeatSample) / samplesPerBeat;
                     if (fraction >= engine.OffbeatFraction() && fraction < 1.2) { activeAnd = activeBeat; lastAndMs = now; }
                 }
@@ -718,7 +718,7 @@ namespace GrooveMetronom {
             beats.SubPos = subPos;
             // which sub-click runs right now (for the grid in the selected beat)
             if (engine.Running && lastBeatSample >= 0 && activeBeat >= 0) {
-                double samplesPerBeat = 48000d * 60.0 / Math.Max(20, engine.Bpm);
+                double samplesPerBeat = Engine.SR * 60.0 / Math.Max(20, engine.Bpm);
                 double fraction = (engine.PlayedSamples() - lastBeatSample) / samplesPerBeat;
                 int act = 0;
                 // Picks the last sub position already reached; before subPos[1] that is sub 0.
@@ -1417,7 +1417,7 @@ namespace GrooveMetronom {
             double pos = -1;
             bool counting = false;
             if (engine.Running && lastBeatSample >= 0 && activeBeat >= 0) {
-                double spb = 48000d * 60.0 / Math.Max(20, engine.Bpm);
+                double spb = Engine.SR * 60.0 / Math.Max(20, engine.Bpm);
                 double frac = (engine.PlayedSamples() - lastBeatSample) / spb;
                 // Beats since the song start: (bar - count-in bars) × beats per bar + beat +
                 // fraction clamped to 0..1. Bar 3, 1 count-in bar, 4 beats, beat 2, fraction 0.5 →

@@ -113,7 +113,7 @@ namespace GrooveMetronom
                 }
                 sbs.AppendLine("Gespielte Noten in 7 s: " + se.DebugPlucks.Count
                     + ", größte Zeitabweichung: " + maxErr + " Samples ("
-                    + (maxErr / 48000 * 1000).ToString("0.00") + " ms)");
+                    + (maxErr / Engine.SR * 1000).ToString("0.00") + " ms)");
                 sbs.AppendLine("Erste 6 Töne (MIDI): " + String.Join(" ",
                     Array.ConvertAll(se.DebugPlucks.GetRange(0, Math.Min(se.DebugPlucks.Count, 6)).ToArray(),
                         p => p.Value.ToString())));
@@ -159,7 +159,7 @@ namespace GrooveMetronom
                 var b2 = new short[512];
                 // Renders whole 512-sample blocks. With sec = 40, that is 48000 × 40 / 512 = 3750
                 // blocks, exactly 40 s.
-                for (int b = 0; b < 48000 * sec / 512; b++)
+                for (int b = 0; b < Engine.SR * sec / 512; b++)
                 {
                     eng.Render(b2);
                     samples.AddRange(b2);
@@ -196,9 +196,9 @@ namespace GrooveMetronom
                         // keys and i both count samples from the first Render call.
                         for (int k = eng.DebugPlucks.Count - 1; k >= 0; k--)
                             if (eng.DebugPlucks[k].Key <= i) { who = "Note " + eng.DebugPlucks[k].Value
-                                + " vor " + ((i - eng.DebugPlucks[k].Key) * 1000.0 / 48000.0).ToString("0.0") + " ms"; break; }
+                                + " vor " + ((i - eng.DebugPlucks[k].Key) * 1000.0 / Engine.SR).ToString("0.0") + " ms"; break; }
                         sb.AppendLine(String.Format("{0:0.0000}s  Sprung {1:0}  Umfeld {2:0.0}  Wert {3}  {4}",
-                            i / 48000.0, acc[i], loc, samples[i], who));
+                            (double)i / Engine.SR, acc[i], loc, samples[i], who));
                         clicks++;
                         // Skips the next 200 samples so one click is reported once. The loop also
                         // stops after 60 reports.
@@ -219,7 +219,7 @@ namespace GrooveMetronom
                 // little-endian, as WAV requires.
                 using (var bw = new System.IO.BinaryWriter(System.IO.File.Create(args[2])))
                 {
-                    int rate = 48000;
+                    int rate = Engine.SR;
                     bw.Write(System.Text.Encoding.ASCII.GetBytes("RIFF"));
                     // The RIFF size counts everything after this field: 36 header bytes plus 2
                     // bytes per sample.
@@ -306,7 +306,7 @@ namespace GrooveMetronom
             // Rendering stops after the block that reaches total, so the result can be up to 511
             // samples longer. For example, 14 s = 672000 samples, which ends after 1313 blocks
             // with 672256 samples.
-            int total = (int)(48000 * seconds);
+            int total = (int)(Engine.SR * seconds);
             var samples = new List<short>(total);
             var buf = new short[512];
             while (samples.Count < total)
@@ -320,7 +320,7 @@ namespace GrooveMetronom
         /// <summary>Verlauf je Schlag (RMS des Schlagfensters), Takte 1–4.</summary>
         private static string BeatLevels(short[] s, double bpm, int beats)
         {
-            const int rate = 48000;
+            const int rate = Engine.SR;
             double spb = rate * 60.0 / bpm;
             // 0.05 s = 2400 samples of lead-in before the first beat.
             double t0 = rate * 0.05;
@@ -349,7 +349,7 @@ namespace GrooveMetronom
         /// <summary>Tonanteile je Tonhöhenklasse (Goertzel) für ein Zeitfenster.</summary>
         private static string Chroma(short[] s, double fromSec, double toSec)
         {
-            const int rate = 48000;
+            const int rate = Engine.SR;
             int a = (int)(fromSec * rate), z = Math.Min(s.Length, (int)(toSec * rate));
             var pc = new double[12];
             for (int midi = 40; midi <= 88; midi++)
@@ -365,9 +365,9 @@ namespace GrooveMetronom
                 }
                 pc[midi % 12] += s1 * s1 + s2 * s2 - w * s1 * s2;
             }
-            double tot = System.Linq.Enumerable.Sum(pc);
+            double tot = pc.Sum();
             string[] nm = { "C", "C#", "D", "D#", "E", "F", "F#", "G", "G#", "A", "A#", "B" };
-            return string.Join("  ", System.Linq.Enumerable.Range(0, 12)
+            return string.Join("  ", Enumerable.Range(0, 12)
                 .OrderByDescending(i => pc[i]).Take(6)
                 .Select(i => nm[i] + " " + (pc[i] / tot * 100).ToString("0") + "%"));
         }
@@ -448,12 +448,12 @@ namespace GrooveMetronom
                 double esum = 0, epk = 0;
                 // The first second (48000 samples) is skipped so the attack does not skew the
                 // steady-state level.
-                for (int i = 48000; i < s.Length; i++)   // ohne Anschnitt
+                for (int i = Engine.SR; i < s.Length; i++)   // ohne Anschnitt
                 {
                     double q = s[i] / 32768.0; esum += q * q; epk = Math.Max(epk, Math.Abs(q));
                 }
                 sb.AppendLine("  " + dnames[d].PadRight(10) + " "
-                    + Math.Sqrt(esum / (s.Length - 48000)).ToString("0.000")
+                    + Math.Sqrt(esum / (s.Length - Engine.SR)).ToString("0.000")
                     + " / " + epk.ToString("0.000"));
             }
             sb.AppendLine();
@@ -515,17 +515,17 @@ namespace GrooveMetronom
             {
                 var steps = Music.Parse(t, 4, 1, false, false, 1, out msg);
                 lines.AppendLine("[" + t + "] => " + (steps == null ? "FEHLER " + msg
-                    : String.Join("  ", System.Linq.Enumerable.Select(steps,
+                    : String.Join("  ", steps.Select(
                         x => x.Symbol + "(" + x.Degree + ")x" + x.Bars))));
             }
             // The fifth argument enables German note names such as H, Fis and Es.
             var check = Music.Parse("Fis Cis H B Es", 4, 1, false, true, 1, out msg);
             lines.AppendLine("[DE: Fis Cis H B Es] => " + (check == null ? "FEHLER " + msg
-                : String.Join("  ", System.Linq.Enumerable.Select(check,
+                : String.Join("  ", check.Select(
                     x => x.Symbol + "(" + x.Degree + ")"))));
             var seventh = Music.Parse("1 2 3 4 5 6 7", 0, 0, true, false, 1, out msg);
             lines.AppendLine("[C-Dur 7er] => " + String.Join("  ",
-                System.Linq.Enumerable.Select(seventh, x => x.Symbol + "(" + x.Degree + ")")));
+                seventh.Select(x => x.Symbol + "(" + x.Degree + ")")));
             lines.AppendLine(Music.ScaleText(4, 1, false));
             lines.AppendLine(Music.ScaleText(2, 1, true));
 
@@ -546,7 +546,7 @@ namespace GrooveMetronom
             emax.SubVol = 0.5;
             emax.Start();
             // 20 s × 48000 = 960000 samples = 1875 whole blocks, so the WAV length is exact.
-            int rate = 48000, n = rate * 20;
+            int rate = Engine.SR, n = rate * 20;
             var all = new List<short>(n);
             var block = new short[512];
             int lastBar = -1;
@@ -596,7 +596,7 @@ namespace GrooveMetronom
                 f.Write(36 + all.Count * 2);
                 f.Write(System.Text.Encoding.ASCII.GetBytes("WAVEfmt "));
                 f.Write(16); f.Write((short)1); f.Write((short)1);
-                f.Write(48000); f.Write(48000 * 2); f.Write((short)2); f.Write((short)16);
+                f.Write(rate); f.Write(rate * 2); f.Write((short)2); f.Write((short)16);
                 f.Write(System.Text.Encoding.ASCII.GetBytes("data"));
                 f.Write(all.Count * 2);
                 foreach (short v in all) f.Write(v);

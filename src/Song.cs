@@ -229,8 +229,8 @@ namespace GrooveMetronom {
 
             // All times are in quarter notes: duration divided by divisions.
             double divisions = 1, time = 0;
-            int octav = 0;
-            int tabStaff = 0, transposeNode = 0;
+            int octaveChange = 0;
+            int tabStaff = 0, transposeStaff = 0;
             int[] tuning = null;
             bool haveBeats = false, haveStrings = false;
             var notes = new List<SongNote>();
@@ -242,8 +242,8 @@ namespace GrooveMetronom {
                 // A non-numeric or non-positive bar number falls back to the bar's position.
                 m.Number = num > 0 ? num : Measures.Count + 1;
                 m.Start = time;
-                // startTime tracks the furthest point reached in this bar and becomes its length.
-                double startTime = time;
+                // endTime tracks the furthest point reached in this bar and becomes its length.
+                double endTime = time;
 
                 double curTime = time;
                 double chordShift = 0;
@@ -307,8 +307,8 @@ namespace GrooveMetronom {
                             if (tr != null) {
                                 var oc = tr.SelectSingleNode("octave-change");
                                 // octave-change is later multiplied by 12 onto every pitch.
-                                if (oc != null) int.TryParse(oc.InnerText.Trim(), out octav);
-                                int tn; transposeNode = int.TryParse(((XmlElement)tr).GetAttribute("number"), out tn) ? tn : 0;
+                                if (oc != null) int.TryParse(oc.InnerText.Trim(), out octaveChange);
+                                int tn; transposeStaff = int.TryParse(((XmlElement)tr).GetAttribute("number"), out tn) ? tn : 0;
                             }
                             break;
                         }
@@ -355,40 +355,40 @@ namespace GrooveMetronom {
                         case "forward": {
                             time += D(item, "duration", 0) / divisions;
                             // A forward can lengthen the bar just as a note can.
-                            startTime = Math.Max(startTime, time);
+                            endTime = Math.Max(endTime, time);
                             break;
                         }
                         case "note": {
                             bool grace = item.SelectSingleNode("grace") != null;
                             bool chord = item.SelectSingleNode("chord") != null;
                             double dur = D(item, "duration", 0) / divisions;
-                            var n2 = new SongNote();
-                            n2.Start = chord ? curTime : time;
+                            var note = new SongNote();
+                            note.Start = chord ? curTime : time;
                             // For now this is the index of this bar. It is reassigned from start
                             // times after parsing.
-                            n2.Dur = dur; n2.Measure = Measures.Count;
-                            n2.Triplet = item.SelectSingleNode("time-modification") != null;
+                            note.Dur = dur; note.Measure = Measures.Count;
+                            note.Triplet = item.SelectSingleNode("time-modification") != null;
                             var pitch = item.SelectSingleNode("pitch");
                             if (pitch != null) {
                                 string step = pitch.SelectSingleNode("step").InnerText.Trim();
                                 int[] pcs = { 9, 11, 0, 2, 4, 5, 7 };
                                 // Example: C4 gives (4 + 1) × 12 + 0 = 60. This table is in
                                 // ABCDEFG order, while Step uses CDEFGAB order.
-                                n2.Midi = ((int)D(pitch, "octave", 4) + 1) * 12 + pcs["ABCDEFG".IndexOf(step[0])]
+                                note.Midi = ((int)D(pitch, "octave", 4) + 1) * 12 + pcs["ABCDEFG".IndexOf(step[0])]
                                         + (int)Math.Round(D(pitch, "alter", 0));
-                                n2.Step = "CDEFGAB".IndexOf(step[0]);
-                                n2.Alter = (int)Math.Round(D(pitch, "alter", 0));
+                                note.Step = "CDEFGAB".IndexOf(step[0]);
+                                note.Alter = (int)Math.Round(D(pitch, "alter", 0));
                             }
-                            ReadTechniques(item, n2);
+                            ReadTechniques(item, note);
                             var stEl = item.SelectSingleNode("staff");
                             int stv;
-                            if (stEl != null && int.TryParse(stEl.InnerText.Trim(), out stv)) n2.Staff = stv;
+                            if (stEl != null && int.TryParse(stEl.InnerText.Trim(), out stv)) note.Staff = stv;
                             var sEl = item.SelectSingleNode("notations/technical/string");
                             var fEl = item.SelectSingleNode("notations/technical/fret");
                             if (sEl != null && fEl != null) {
                                 int s, f;
                                 if (int.TryParse(sEl.InnerText.Trim(), out s) && int.TryParse(fEl.InnerText.Trim(), out f)) {
-                                    n2.Str = s; n2.Fret = f;
+                                    note.Str = s; note.Fret = f;
                                 }
                             } else {
                                 var tech = item.SelectSingleNode("notations/technical");
@@ -400,7 +400,7 @@ namespace GrooveMetronom {
                                         if (pi == null) continue;
                                         var mS = System.Text.RegularExpressions.Regex.Match(pi.Data, "<string>\\s*(\\d+)\\s*</string>");
                                         var mF = System.Text.RegularExpressions.Regex.Match(pi.Data, "<fret>\\s*(\\d+)\\s*</fret>");
-                                        if (mS.Success && mF.Success) { n2.Str = int.Parse(mS.Groups[1].Value); n2.Fret = int.Parse(mF.Groups[1].Value); }
+                                        if (mS.Success && mF.Success) { note.Str = int.Parse(mS.Groups[1].Value); note.Fret = int.Parse(mF.Groups[1].Value); }
                                     }
                                 }
                             }
@@ -408,53 +408,53 @@ namespace GrooveMetronom {
                             if (grace) {
                                 // steal the time the written note shares with it, so the
                                 // sound lands where the grace notation sits on the beat
-                                if (n2.Midi >= 0) { n2.Dur = 0; graces.Add(n2); }
+                                if (note.Midi >= 0) { note.Dur = 0; graces.Add(note); }
                             } else {
                                 // Graces from other staves keep waiting for a note on their own
                                 // staff.
                                 if (!chord && graces.Count > 0) {
-                                    var folded = graces.Where(x => x.Staff == n2.Staff).ToList();
-                                    graces.RemoveAll(x => x.Staff == n2.Staff);
+                                    var folded = graces.Where(x => x.Staff == note.Staff).ToList();
+                                    graces.RemoveAll(x => x.Staff == note.Staff);
                                     double nominal = NominalDur(item);
-                                    double added = nominal - n2.Dur;
+                                    double added = nominal - note.Dur;
                                     // A file may draw a dotted note as its plain value tied on, so
                                     // its duration is shorter than its nominal value. Such a gap
                                     // is at most half the nominal value. Example: nominal 1.5, Dur
                                     // 1, two graces: each gets 0.25, and the main note starts 0.5
                                     // later.
-                                    if (folded.Count > 0 && n2.Midi >= 0 && n2.Dur > 0 && added > 1e-6 && added <= nominal / 2 + 1e-6) {
+                                    if (folded.Count > 0 && note.Midi >= 0 && note.Dur > 0 && added > 1e-6 && added <= nominal / 2 + 1e-6) {
                                         // a dotted note drawn as its value tied on: the
                                         // grace notes share the time of those added dots
                                         double each = added / folded.Count;
                                         for (int i = 0; i < folded.Count; i++) {
                                             folded[i].Start = time + i * each; folded[i].Dur = each;
-                                            folded[i].Measure = n2.Measure; folded[i].Grace = true;
+                                            folded[i].Measure = note.Measure; folded[i].Grace = true;
                                             notes.Add(folded[i]);
                                         }
                                         time += added;
-                                        n2.Start = time;
+                                        note.Start = time;
                                         chordShift += added;
-                                        n2.ShownDur = nominal;       // how much time the score gives it
-                                    } else if (folded.Count > 0 && n2.Midi >= 0 && n2.Dur > 0) {
+                                        note.ShownDur = nominal;       // how much time the score gives it
+                                    } else if (folded.Count > 0 && note.Midi >= 0 && note.Dur > 0) {
                                         // a quick grace of no length takes its moment from
                                         // the end of the note before, else from its own start
-                                        double each = Math.Min(0.125, n2.Dur / (2.0 * folded.Count));
+                                        double each = Math.Min(0.125, note.Dur / (2.0 * folded.Count));
                                         double used = each * folded.Count;
-                                        var prev = notes.LastOrDefault(x => x.Staff == n2.Staff && x.Midi >= 0 &&
-                                            Math.Abs(x.Start + x.Dur - n2.Start) < 0.01);
+                                        var prev = notes.LastOrDefault(x => x.Staff == note.Staff && x.Midi >= 0 &&
+                                            Math.Abs(x.Start + x.Dur - note.Start) < 0.01);
                                         double at;
                                         // Time is borrowed from the previous note only if that
                                         // note ends exactly here, keeps more than half its length,
                                         // and the graces stay inside this bar. Otherwise the main
                                         // note gives up its own start.
-                                        if (prev != null && prev.Dur > 2.0 * used && n2.Start - used >= m.Start - 1e-6) {
-                                            prev.Dur -= used; at = n2.Start - used;
+                                        if (prev != null && prev.Dur > 2.0 * used && note.Start - used >= m.Start - 1e-6) {
+                                            prev.Dur -= used; at = note.Start - used;
                                         } else {
-                                            at = n2.Start; n2.Start += used; n2.Dur -= used;
+                                            at = note.Start; note.Start += used; note.Dur -= used;
                                         }
                                         for (int i = 0; i < folded.Count; i++) {
                                             folded[i].Start = at + i * each; folded[i].Dur = each;
-                                            folded[i].Measure = n2.Measure; folded[i].Grace = true;
+                                            folded[i].Measure = note.Measure; folded[i].Grace = true;
                                             notes.Add(folded[i]);
                                         }
                                     }
@@ -462,28 +462,28 @@ namespace GrooveMetronom {
                                 bool tieStop = false;
                                 foreach (XmlNode t in item.SelectNodes("tie"))
                                     if (((XmlElement)t).GetAttribute("type") == "stop") tieStop = true;
-                                if (tieStop && n2.Midi >= 0) {
-                                    var prev = notes.LastOrDefault(x => x.Midi == n2.Midi &&
-                                        Math.Abs(x.Start + x.Dur - n2.Start) < 0.01);
+                                if (tieStop && note.Midi >= 0) {
+                                    var prev = notes.LastOrDefault(x => x.Midi == note.Midi &&
+                                        Math.Abs(x.Start + x.Dur - note.Start) < 0.01);
                                     if (prev != null) {
                                         // TieFrom always points at the first head of a tied chain,
                                         // so TieExtra on that head sums every continuation's
                                         // duration.
                                         var origin = prev.TieFrom ?? prev;
                                         origin.TieExtra += dur;
-                                        n2.TieCont = true;
-                                        n2.TieFrom = origin;
-                                        n2.TiePrev = prev;
+                                        note.TieCont = true;
+                                        note.TieFrom = origin;
+                                        note.TiePrev = prev;
                                         // A continuation without its own string and fret inherits
                                         // the previous note's, so it stays on the same string.
-                                        if (n2.Str < 0) { n2.Str = prev.Str; n2.Fret = prev.Fret; }
+                                        if (note.Str < 0) { note.Str = prev.Str; note.Fret = prev.Fret; }
                                     }
                                 }
-                                notes.Add(n2);
+                                notes.Add(note);
                                 // Chord members never advance time. curTime keeps the start of the
                                 // last non-chord note for the chord members after it.
                                 if (!chord) { curTime = time; time += dur; }
-                                startTime = Math.Max(startTime, time);
+                                endTime = Math.Max(endTime, time);
                             }
                             break;
                         }
@@ -492,7 +492,7 @@ namespace GrooveMetronom {
                 // A bar's length is the furthest point any voice reached. An empty bar gets the
                 // time-signature length, e.g. 3 quarters in 3/4 or 6/8.
                 double meas = Beats * 4.0 / BeatType;
-                double span = startTime - m.Start;
+                double span = endTime - m.Start;
                 m.Length = span > 0.001 ? span : meas;
                 // Snapping time to the bar end keeps stray backup or forward values from drifting
                 // into the next bar.
@@ -505,10 +505,10 @@ namespace GrooveMetronom {
             bool hadTab = false;
             // If the tab staff has pitched notes, only that staff is kept. Otherwise every staff
             // is merged.
-            if (tabStaff > 0 && System.Linq.Enumerable.Any(notes, x => x.Staff == tabStaff && x.Midi >= 0)) { notes = notes.Where(x => x.Staff == tabStaff).ToList(); hadTab = true; }
+            if (tabStaff > 0 && notes.Any(x => x.Staff == tabStaff && x.Midi >= 0)) { notes = notes.Where(x => x.Staff == tabStaff).ToList(); hadTab = true; }
             // An octave-change written for a different staff than the tab does not apply to the
             // tab's notes.
-            if (hadTab && transposeNode != 0 && transposeNode != tabStaff) octav = 0;
+            if (hadTab && transposeStaff != 0 && transposeStaff != tabStaff) octaveChange = 0;
             // keep each note where it also sounds for the other instruments
             var merged = new List<SongNote>();
             foreach (SongNote n in notes.OrderBy(x => x.Start)) {
@@ -530,14 +530,14 @@ namespace GrooveMetronom {
             // An octave-change wins if there is one. Without a tab, a part whose lowest note is at
             // least 12 above the lowest default open string is taken as written an octave high and
             // lowered 12.
-            int fretFix = octav != 0 ? octav * 12
+            int fretFix = octaveChange != 0 ? octaveChange * 12
                         : (!hadTab && ((Strings == 4 && pitchedMin >= 40) || (Strings == 6 && pitchedMin >= 52)) ? -12 : 0);
             foreach (SongNote n in merged) if (n.Midi >= 0) n.Midi += fretFix;
             int[] open = Strings == 6 ? new int[] { 40, 45, 50, 55, 59, 64 }
                        : Strings == 5 ? new int[] { 23, 28, 33, 38, 43 }
                        : new int[] { 28, 33, 38, 43 };
             // the strings the tab itself names win, whatever they say on their own
-            if (tuning != null && tuning.Length == Strings && System.Linq.Enumerable.All(tuning, tv => tv > 0))
+            if (tuning != null && tuning.Length == Strings && tuning.All(tv => tv > 0))
                 open = tuning;
             Open = open;
             double centre = 5.0;   // hand position, in frets
