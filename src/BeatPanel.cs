@@ -153,9 +153,8 @@ namespace GrooveMetronom {
             // gap, the same step Cells uses.
             if (n <= 1) step = rects[0].Width + gapW;
             else step = rects[1].X - rects[0].X;
-            float inter = step;
             float top = Height - StripH;
-            float segTextW = inter / gd;
+            float segTextW = step / gd;
             // Example: step 98 with Grid 4 gives 24.5 px per slot, enough for syllables. Below 13
             // px per slot only numbers show.
             bool small = segTextW < 13f * S;
@@ -269,9 +268,9 @@ namespace GrooveMetronom {
             }
 
             // beat pips
-            float pipX0 = 196f * S, dot = 11f * S, gap = 9f * S;
+            float pipY = 196f * S, dot = 11f * S, gap = 9f * S;
             for (int i = 0; i < Beats; i++) {
-                RectangleF r = new RectangleF(l + i * (dot + gap), pipX0, dot, dot);
+                RectangleF r = new RectangleF(l + i * (dot + gap), pipY, dot, dot);
                 // The downbeat pip stays tinted and ringed even when it is not current.
                 Color c = i == Beat ? Theme.Blend(Theme.Mint, Theme.MintBright, Glow) : (i == 0 ? Theme.MintDim : Theme.Input);
                 using (var b = new SolidBrush(c)) g.FillEllipse(b, r);

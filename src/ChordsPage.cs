@@ -259,17 +259,17 @@ class ChordsPage : Control {
     void DrawLegendSample(Graphics g, int i, RectangleF r, Color bg) {
         float cy = r.Y + r.Height / 2;
         float dr = X(11);
-        using (var wire = new Pen(Theme.Muted, 1.1f * S))
-        using (var stringP = new Pen(Theme.Border, 1.4f * S)) {
+        using (var stringP = new Pen(Theme.Muted, 1.1f * S))
+        using (var wire = new Pen(Theme.Border, 1.4f * S)) {
             float sp = Math.Min(X(22), r.Height / 3.2f);
             float left = r.X + X(14), right = r.Right - X(6);
-            for (int s = -1; s <= 1; s++) g.DrawLine(wire, left, cy + s * sp, right, cy + s * sp);
+            for (int s = -1; s <= 1; s++) g.DrawLine(stringP, left, cy + s * sp, right, cy + s * sp);
             float fw = (right - left) / 2;
             // The open, mute and strings samples get no vertical lines. The nut sample drops the
             // first line and draws it thick instead.
             for (int f = 0; f <= 2; f++)
                 if ((f != 0 || i != 5) && i != 3 && i != 4 && i != 7)
-                    g.DrawLine(stringP, left + f * fw, cy - sp - X(5), left + f * fw, cy + sp + X(5));
+                    g.DrawLine(wire, left + f * fw, cy - sp - X(5), left + f * fw, cy + sp + X(5));
             float cx = left + fw / 2;
             switch (i) {
                 case 0: Dot(g, cx, cy, dr, "1", true); break;                       // root
@@ -363,16 +363,16 @@ class ChordsPage : Control {
         float sSp = (gb - gt) / 5, fSp = (gr - gl) / 5;
         string[] nm = { "E", "A", "D", "G", "B", "e" };
 
-        using (var strP = new Pen(Theme.Border, 1.4f * S))
-        using (var fretP = new Pen(Theme.Muted, 1.1f * S))
+        using (var fretP = new Pen(Theme.Border, 1.4f * S))
+        using (var strP = new Pen(Theme.Muted, 1.1f * S))
         using (var nutP = new Pen(Theme.Text, 4f * S)) {
             // Six lines bound the five columns; the first is thick only when the diagram sits at
             // the nut.
-            for (int c = 0; c <= 5; c++) g.DrawLine(c == 0 && inNut ? nutP : strP, gl + c * fSp, gt - X(5), gl + c * fSp, gb + X(5));
+            for (int c = 0; c <= 5; c++) g.DrawLine(c == 0 && inNut ? nutP : fretP, gl + c * fSp, gt - X(5), gl + c * fSp, gb + X(5));
             for (int s = 0; s < 6; s++) {
                 // String 0, low E, is drawn at the bottom.
                 float cy = gb - s * sSp;
-                g.DrawLine(fretP, gl, cy, gr, cy);
+                g.DrawLine(strP, gl, cy, gr, cy);
                 var sz = TextRenderer.MeasureText(nm[s], fFret);
                 TextRenderer.DrawText(g, nm[s], fFret, new Point((int)(slot.X + X(12) - sz.Width / 2), (int)(cy - sz.Height / 2)),
                     Theme.Muted, cardBg, TextFormatFlags.NoPrefix);
@@ -404,8 +404,8 @@ class ChordsPage : Control {
             bool barre = i1 >= 0 && (i2 - i1) >= 3;
             for (int i = i1; barre && i <= i2; i++) if (f[i] == X_ || f[i] < shift) barre = false;
             if (barre) {
-                // shift - shift is 0, so the bar sits in the first column, which is fret shift.
-                float bx = gl + (shift - shift + 0.5f) * fSp, bh = Math.Min(sSp, fSp) * 0.36f;
+                // The bar sits in the first column, which is fret shift.
+                float bx = gl + 0.5f * fSp, bh = Math.Min(sSp, fSp) * 0.36f;
                 float top = gb - i2 * sSp, bot = gb - i1 * sSp;
                 using (var br = new SolidBrush(Theme.MintDim)) g.FillRectangle(br, bx - bh, top, bh * 2, bot - top);
                 using (var e = new Pen(Theme.Mint, 1.3f * S)) { g.DrawLine(e, bx - bh, top, bx - bh, bot); g.DrawLine(e, bx + bh, top, bx + bh, bot); }

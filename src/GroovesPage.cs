@@ -69,11 +69,11 @@ namespace GrooveMetronom
         {
             // Starts past the 180-unit style column plus a 12-unit gap, and stops OptH + 10 above
             // the bottom so the tiles never reach the fill options.
-            get { return new RectangleF(X(180 + 12), HeaderH, Width - X(180 + 12), Height - HeaderH - X(OptH + 10)); }
+            get { return new RectangleF(X(SideW + 12), HeaderH, Width - X(SideW + 12), Height - HeaderH - X(OptH + 10)); }
         }
         RectangleF OptArea
         {
-            get { return new RectangleF(X(180 + 12), Height - X(OptH), Width - X(180 + 12) - 1, X(OptH) - 1); }
+            get { return new RectangleF(X(SideW + 12), Height - X(OptH), Width - X(SideW + 12) - 1, X(OptH) - 1); }
         }
 
         protected override void OnPaint(PaintEventArgs e)
@@ -88,7 +88,7 @@ namespace GrooveMetronom
 
             // ---------------- Left: style column -----------------
             styleHits.Clear();
-            RectangleF side = new RectangleF(0, HeaderH, X(180), Height - HeaderH - 1);
+            RectangleF side = new RectangleF(0, HeaderH, X(SideW), Height - HeaderH - 1);
             Gfx.FillRR(g, side, 10 * S, Theme.Card, Theme.Border);
             float sy = side.Y + X(10);
             for (int st = 0; st < Engine.GrooveStyles.Length; st++)
@@ -101,16 +101,16 @@ namespace GrooveMetronom
                     Gfx.FillRR(g, r, 7 * S, on ? Theme.MintDim : Theme.InputHover, on ? (Color?)Theme.Mint : null);
                 }
                 // Text background matches the row fill so TextRenderer's backdrop blends in.
-                Color tileCol = on ? Theme.MintDim : (hot ? Theme.InputHover : Theme.Card);
+                Color rowCol = on ? Theme.MintDim : (hot ? Theme.InputHover : Theme.Card);
                 int count = 0;
-                for (int gg2 = 1; gg2 <= Engine.GrooveNames.Length; gg2++)
-                    if (Engine.GrooveStyle(gg2) == name) count++;
+                for (int gi = 1; gi <= Engine.GrooveNames.Length; gi++)
+                    if (Engine.GrooveStyle(gi) == name) count++;
                 TextRenderer.DrawText(g, name, fStyle, new Rectangle((int)(r.X + X(12)), (int)r.Y,
-                    (int)(r.Width - X(40)), (int)r.Height), on ? Theme.MintBright : Theme.Text, tileCol,
+                    (int)(r.Width - X(40)), (int)r.Height), on ? Theme.MintBright : Theme.Text, rowCol,
                     TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
                 TextRenderer.DrawText(g, count.ToString(), fSmall,
                     new Rectangle((int)(r.Right - X(34)), (int)r.Y, (int)X(24), (int)r.Height),
-                    Theme.Muted, tileCol, TextFormatFlags.NoPrefix | TextFormatFlags.Right | TextFormatFlags.VerticalCenter);
+                    Theme.Muted, rowCol, TextFormatFlags.NoPrefix | TextFormatFlags.Right | TextFormatFlags.VerticalCenter);
                 // Marks the style that holds the playing groove while another style is shown.
                 if (DrumsOn && Engine.GrooveStyle(Selected) == name && !on)
                 {

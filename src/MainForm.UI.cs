@@ -495,7 +495,7 @@ namespace GrooveMetronom {
             btnChIv.Click += (s, e) => { chords.ShowNotes = false; StyleModeButtons(); chords.Invalidate(); };
             btnChNotes.Click += (s, e) => { chords.ShowNotes = true; StyleModeButtons(); chords.Invalidate(); };
             chords.ChordClicked += m => engine.PlayChord(m);
-            new System.Windows.Forms.ToolTip().SetToolTip(chords, "Click a chord to hear it");
+            new ToolTip().SetToolTip(chords, "Click a chord to hear it");
 
             // === Grooves page (selection + speed + groove variation) ========
             grooves = new GroovesPage(S);
@@ -536,7 +536,7 @@ namespace GrooveMetronom {
             };
             grooves.FillLengthChanged += v => { engine.FillLength = v; };
 
-            // === Fourths circle (music theory, independent of the metronome) ==
+            // === Circle of fifths (music theory, independent of the metronome) ==
             circle = new CirclePage(S);
             circle.Bounds = R(16, 132, 1088, 704);
             circle.Visible = false;
@@ -662,7 +662,7 @@ namespace GrooveMetronom {
         /// StyleStart repaints the Start buttons from the new theme.
         /// </summary>
         private void ApplyTheme(int t) {
-            var map = new System.Collections.Generic.Dictionary<int, Color>();
+            var map = new Dictionary<int, Color>();
             var old = new[] { Theme.Mint, Theme.MintBright, Theme.MintDim };
             Theme.Set(t);
             var neo = new[] { Theme.Mint, Theme.MintBright, Theme.MintDim };
@@ -676,7 +676,7 @@ namespace GrooveMetronom {
         /// <summary>
         /// Walks the whole control tree, including the flat button colors.
         /// </summary>
-        private static void Recolor(Control c, System.Collections.Generic.Dictionary<int, Color> m) {
+        private static void Recolor(Control c, Dictionary<int, Color> m) {
             if (m.TryGetValue(c.ForeColor.ToArgb(), out var col)) c.ForeColor = col;
             if (m.TryGetValue(c.BackColor.ToArgb(), out col)) c.BackColor = col;
             if (c is ButtonBase bb) {

@@ -774,20 +774,20 @@ namespace GrooveMetronom {
             }
             if (steps.Count == 0) return;
             // The step counter wraps over the progression: with 3 chords, step 7 shows chord 1.
-            int bar = ev.Step % steps.Count;
-            var step = steps[bar];
+            int stepIdx = ev.Step % steps.Count;
+            var step = steps[stepIdx];
             // Pulse on a new chord: beat 0 of a different step, or the first bar of a step, which
             // also covers one chord repeating.
-            if (ev.Beat == 0 && (bar != curStep || ev.BarInStep == 0)) lastStepMs = now;
-            curStep = bar;
-            var next = steps[(bar + 1) % steps.Count];
+            if (ev.Beat == 0 && (stepIdx != curStep || ev.BarInStep == 0)) lastStepMs = now;
+            curStep = stepIdx;
+            var next = steps[(stepIdx + 1) % steps.Count];
 
             disp.Now = step.Symbol;
             disp.NowDeg = step.Degree;
             disp.Next = next.Symbol;
             disp.NextDeg = next.Degree;
             disp.Chips = ChipTexts();
-            disp.ChipIdx = bar;
+            disp.ChipIdx = stepIdx;
             // Next is highlighted in the last bar of a step, never with a single chord.
             disp.NextSoon = ev.BarInStep >= step.Bars - 1 && steps.Count > 1;
             disp.Info = "Bar " + (ev.BarInStep + 1) + " of " + step.Bars + "   ·   " + ev.BeatsPerBar + "/" + numDen.Value;
@@ -1451,7 +1451,7 @@ namespace GrooveMetronom {
                 dlg.Filter = "Groove Metronom exercise (*.ini)|*.ini|All files (*.*)|*.*";
                 dlg.Multiselect = true;
                 if (dlg.ShowDialog(this) != DialogResult.OK) return;
-                string first = null;
+                string lastImported = null;
                 foreach (var f in dlg.FileNames) {
                     try {
                         System.IO.Directory.CreateDirectory(ExDir);
@@ -1472,11 +1472,11 @@ namespace GrooveMetronom {
                         }
                         // An existing exercise of the same sanitized name is overwritten.
                         System.IO.File.WriteAllLines(ExFile(name), text.ToArray(), Encoding.UTF8);
-                        first = System.IO.Path.GetFileNameWithoutExtension(ExFile(name));
+                        lastImported = System.IO.Path.GetFileNameWithoutExtension(ExFile(name));
                     } catch (Exception ex) { MessageBox.Show(this, "Could not import " + System.IO.Path.GetFileName(f) + ":\n" + ex.Message, "Groove Metronom"); }
                 }
                 // The last successfully imported exercise is selected and loaded.
-                if (first != null) { RefreshExercises(first); LoadExercise(first); }
+                if (lastImported != null) { RefreshExercises(lastImported); LoadExercise(lastImported); }
             }
         }
 

@@ -563,12 +563,11 @@ namespace GrooveMetronom {
             if (legendOpen) DrawLegend(g, new RectangleF(X(14), ContentTop + BandH + X(4),
                                                          Width - X(28), Height - ContentTop - BandH - X(16)));
 
-            RectangleF lbox = lr;   // the loop band doubles as the count-in banner
-            // Drawn last so it covers the loop box and its text.
+            // The loop band doubles as the count-in banner, drawn last so it covers the loop box
+            // and its text.
             if (CountingIn) {
-                RectangleF ic = lbox;
-                Gfx.FillRR(g, ic, ic.Height / 2f, Theme.MintDim);
-                TextRenderer.DrawText(g, "COUNT-IN …", fTitle, Rectangle.Round(ic),
+                Gfx.FillRR(g, lr, lr.Height / 2f, Theme.MintDim);
+                TextRenderer.DrawText(g, "COUNT-IN …", fTitle, Rectangle.Round(lr),
                     Theme.MintBright, Theme.MintDim, TextFormatFlags.HorizontalCenter |
                     TextFormatFlags.NoPrefix | TextFormatFlags.VerticalCenter);
             }
@@ -751,7 +750,7 @@ namespace GrooveMetronom {
         void DrawTab(Graphics g, int idx, SongMeasure m, RectangleF r, Lay L, bool inLoop) {
             Color bg = inLoop ? Theme.MintDim : Theme.Card;
             List<KeyValuePair<float, SongNote>> stems = new List<KeyValuePair<float, SongNote>>();
-            float ctmp = L.TabTop - X(15), dtmp = L.TabTop - X(31);     // y of the two mark rows above the tab
+            float rowA = L.TabTop - X(15), rowB = L.TabTop - X(31);     // y of the two mark rows above the tab
             // hammer / pull / slide curves go behind the fret numbers, which open a
             // knockout rectangle of the measure colour wherever a curve passes through
             using (Pen curve = new Pen(Theme.Text, 1.5f * S)) {
@@ -852,7 +851,7 @@ namespace GrooveMetronom {
                         n.TieCont ? Theme.Muted : fg, bg,
                         TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
                 }
-                DrawNoteMarks(g, m, r, n, x, y, hw, L, ctmp, dtmp, bg);
+                DrawNoteMarks(g, m, r, n, x, y, hw, L, rowA, rowB, bg);
                 // Grace notes take no stem or rhythm value.
                 if (!n.Grace) {
                     if (stems.Count > 0 && Math.Abs(stems[stems.Count - 1].Value.Start - n.Start) <= 1e-6) continue;
@@ -861,8 +860,8 @@ namespace GrooveMetronom {
             }
             // P.M. runs use the upper mark row and let-ring runs the lower one, so both can be
             // shown at once.
-            DrawRuns(g, m, r, stems, n => n.PalmMute, "P.M.", dtmp, bg);
-            DrawRuns(g, m, r, stems, n => n.LetRing, "let ring", ctmp, bg);
+            DrawRuns(g, m, r, stems, n => n.PalmMute, "P.M.", rowB, bg);
+            DrawRuns(g, m, r, stems, n => n.LetRing, "let ring", rowA, bg);
 
             string prev = null;
             if (view == 1) foreach (KeyValuePair<float, SongNote> kv in stems) {
@@ -1210,7 +1209,7 @@ namespace GrooveMetronom {
             Color bg = inLoop ? Theme.MintDim : Theme.Card;
             float noteR = X(4.8f), stemF = X(3.6f);
             var heads = new Dictionary<SongNote, int>();    // written pitch, reused by the beaming pass
-            var tabs = new List<KeyValuePair<float, SongNote>>();
+            var stems = new List<KeyValuePair<float, SongNote>>();
             Dictionary<int, int> sig = new Dictionary<int, int>();
             double same = -1; int lastDia = -100, chord = 0; bool gapNeeded = false;    // accidentals in the chord, chord seconds
             using (Pen ledger = new Pen(Theme.Muted, 1.1f * S)) {
@@ -1286,37 +1285,37 @@ namespace GrooveMetronom {
                         }
                     }
                     // One stem entry per onset, at the unshifted x, matching the tab's grouping.
-                    if (tabs.Count > 0 && Math.Abs(tabs[tabs.Count - 1].Value.Start - n.Start) <= 1e-6) continue;
-                    tabs.Add(new KeyValuePair<float, SongNote>(bx, n));
+                    if (stems.Count > 0 && Math.Abs(stems[stems.Count - 1].Value.Start - n.Start) <= 1e-6) continue;
+                    stems.Add(new KeyValuePair<float, SongNote>(bx, n));
                 }
             }
 
             using (Pen stemPen = new Pen(Theme.Text, 1.3f * S)) using (Pen beamPen = new Pen(Theme.Text, 3.2f * S)) {   // black like the notes
-            foreach (int[] tg in Groups(m, tabs)) {     // same beam groups as the tab (2/4 beats etc.)
+            foreach (int[] tg in Groups(m, stems)) {     // same beam groups as the tab (2/4 beats etc.)
                 int a = tg[0], b = tg[1];
-                List<int> xs = new List<int>(), ys = new List<int>();
+                List<int> lows = new List<int>(), highs = new List<int>();
                 for (int j = a; j <= b; j++) {
-                    double t = tabs[j].Value.Start;
+                    double t = stems[j].Value.Start;
                     List<int> ds = m.Notes.Where(n => n.Midi >= 0 && Math.Abs(n.Start - t) < 1e-6 && heads.ContainsKey(n))
                         .Select(n => heads[n]).ToList();
-                    xs.Add(ds.Min()); ys.Add(ds.Max());   // lowest and highest notehead of the chord
+                    lows.Add(ds.Min()); highs.Add(ds.Max());   // lowest and highest notehead of the chord
                 }
-                double avg = 0; for (int j = 0; j < xs.Count; j++) avg += (xs[j] + ys[j]) / 2.0; avg /= xs.Count;
+                double avg = 0; for (int j = 0; j < lows.Count; j++) avg += (lows[j] + highs[j]) / 2.0; avg /= lows.Count;
                 // A group averaging on or above the middle line (dia 22) gets stems hanging down
                 // from the left of the heads. Below it, stems rise on the right. Screen y grows
                 // downward, so "up" means the heads sit high.
                 bool up = avg >= 22;
-                float origin = up ? xs.Max(d => StaffY(L, d)) + X(26) : ys.Min(d => StaffY(L, d)) - X(26);
+                float origin = up ? lows.Max(d => StaffY(L, d)) + X(26) : highs.Min(d => StaffY(L, d)) - X(26);
                 // the beam reaches at least to the middle line
                 if (up) origin = Math.Max(origin, StaffY(L, 22)); else origin = Math.Min(origin, StaffY(L, 22));
                 List<float> bx = new List<float>(); List<SongNote> ns = new List<SongNote>();
                 for (int j = a; j <= b; j++) {
-                    SongNote bn = tabs[j].Value;
+                    SongNote bn = stems[j].Value;
                     if (BaseDur(bn) >= 3.9) continue;       // whole/double notes stay stemless on the staff too
-                    float sx = up ? tabs[j].Key - noteR + X(0.6f) : tabs[j].Key + noteR - X(0.6f);
+                    float sx = up ? stems[j].Key - noteR + X(0.6f) : stems[j].Key + noteR - X(0.6f);
                     // The stem starts at the chord head farthest from the beam, so it passes
                     // through every head of the chord.
-                    float headY = up ? StaffY(L, ys[j - a]) : StaffY(L, xs[j - a]);
+                    float headY = up ? StaffY(L, highs[j - a]) : StaffY(L, lows[j - a]);
                     // A lone note gets a stem X(26) long. A beamed one runs to the shared beam
                     // line.
                     float sy = b > a ? origin : up ? headY + X(26) : headY - X(26);
@@ -1331,7 +1330,7 @@ namespace GrooveMetronom {
                 if (b > a && bx.Count > 1) {
                     g.DrawLine(beamPen, bx[0], origin, bx[bx.Count - 1], origin);
                     SecondaryBeams(g, beamPen, bx, ns, origin, up ? -X(6) : X(6));
-                    if (tabs[a].Value.Triplet)          // "3" above/below the group
+                    if (stems[a].Value.Triplet)          // "3" above/below the group
                         CenterText(g, "3", fTrip, (bx[0] + bx[bx.Count - 1]) / 2, origin + (up ? X(10) : -X(10)), Theme.Text, bg);
                 }
             }
